@@ -74,8 +74,8 @@ namespace UnityEngine
                 return;
             }
 
-            target.destroyed = true;
             (target as Component)?.gameObject.Components.Remove((Component)target);
+            target.destroyed = true;
         }
 
         public static void DontDestroyOnLoad(Object target)
