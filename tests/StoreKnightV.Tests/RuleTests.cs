@@ -26,6 +26,14 @@ namespace StoreKnightV.Tests
         }
 
         [Fact]
+        public void PocketsViewScansTheMatEvery15Frames()
+        {
+            var output = Host.Run("new;view POCKETS;frames 15");
+
+            Assert.Contains("Placed a GPSLocator model for the Knight V", output);
+        }
+
+        [Fact]
         public void ModelItemMissingFromTheMatWarnsOnceAndZeroMeansTheGpsLocator()
         {
             var missing = Host.Run("new;frames 180;show", "[Inventory]\nModelItemId = 999\n");
