@@ -126,7 +126,7 @@ namespace UnityEngine
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             return new Quaternion(Numerics.Quaternion.CreateFromAxisAngle(
-                Numerics.Vector3.Normalize(axis.ToNumerics()), angle * (float)System.Math.PI / 180f));
+                Numerics.Vector3.Normalize(axis.ToNumerics()), angle * System.MathF.PI / 180f));
         }
 
         // Turns the z axis onto forward and the y axis towards upwards
