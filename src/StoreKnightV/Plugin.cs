@@ -431,7 +431,7 @@ namespace StoreKnightV
             }
 
             Bounds targetBounds;
-            Renderer template_;
+            Renderer templateRenderer;
             Bounds core;
             Vector3 desired;
             Renderer anchorRenderer;
@@ -441,7 +441,7 @@ namespace StoreKnightV
                 return false;
             }
 
-            if (!TryMeshBounds(GroupRenderers(template), container, out core, out template_))
+            if (!TryMeshBounds(GroupRenderers(template), container, out core, out templateRenderer))
             {
                 missing = "no mesh on the " + template.name;
                 return false;
@@ -875,12 +875,12 @@ namespace StoreKnightV
                         continue;
                     }
 
-                    Il2CppSystem.Collections.Generic.List<Renderer> lists = item._renderers;
-                    if (lists != null)
+                    Il2CppSystem.Collections.Generic.List<Renderer> itemRenderers = item._renderers;
+                    if (itemRenderers != null)
                     {
-                        for (int i = 0; i < lists.Count; i++)
+                        for (int i = 0; i < itemRenderers.Count; i++)
                         {
-                            Add(lists[i], result, seen);
+                            Add(itemRenderers[i], result, seen);
                         }
                     }
 
