@@ -677,8 +677,7 @@ namespace StoreKnightV
                 }
 
                 // The stored model is built from the visible meshes
-                bool found = ReadParts(candidate.Root, ChildRenderers(candidate.Root), true, knightParts, out knightBounds);
-                if (found)
+                if (ReadParts(candidate.Root, ChildRenderers(candidate.Root), true, knightParts, out knightBounds))
                 {
                     ModLog.LogInfo("Using the Knight V " + candidate.Name + " prefab: "
                         + knightParts.Count + " meshes, size " + knightBounds.size);
@@ -957,9 +956,8 @@ namespace StoreKnightV
                 SafeDivide(Get(targetSize, targetMid), Get(modelSize, modelMid)));
             scale *= Mathf.Clamp(ModelScale.Value, 0.05f, 3f);
 
-            int layer = template.gameObject.layer;
             var model = new GameObject(ModelName);
-            model.layer = layer;
+            model.layer = template.gameObject.layer;
             model.transform.SetParent(anchor, false);
             model.transform.localRotation = rotation;
             model.transform.localScale = Vector3.one * scale;
