@@ -65,7 +65,7 @@ namespace StoreKnightV
             var config = new ConfigFile(Path.Combine(Paths.ConfigPath, "StoreKnightV.cfg"), true);
             StoreKey = config.Bind("General", "StoreKey", KeyCode.G,
                 "Stores the Knight V in the inventory, the same way G stores the glider");
-            ModelItemId = config.Bind("Inventory", "ModelItemId", 529,
+            ModelItemId = config.Bind("Inventory", "ModelItemId", ItemDatabase.GpsLocatorId,
                 "Item whose inventory model is used for the stored Knight V. 529 is the GPS locator. The log lists every inventory item id when you load a game");
             NextToItem = config.Bind("Inventory", "NextToItem", "PlasmaLighter",
                 "Name of the inventory item the Knight V is placed next to. Leave empty to place it above the model item");
