@@ -2,7 +2,7 @@ using Xunit;
 
 namespace StoreKnightV.Tests
 {
-    // The rules and branches that the jobs rest on
+    // The rules and branches that PluginTests' cases rest on
     public class RuleTests
     {
         [Fact]

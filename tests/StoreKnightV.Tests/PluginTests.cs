@@ -3,8 +3,8 @@ using Xunit;
 
 namespace StoreKnightV.Tests
 {
-    // One test a job of the plug-in, run through the example host
-    public class JobTests
+    // One test for each thing the plug-in does for the player, run through the example host
+    public class PluginTests
     {
         [Fact]
         public void LoadWritesTheSettingsAndReadsThePlayersBack()
